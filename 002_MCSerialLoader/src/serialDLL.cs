@@ -594,7 +594,7 @@ unsafe partial class Module
     public static ATL.ak* ConstructW2A(ATL.ak* conversion, ushort* text)
     {
         *(byte**)conversion = (byte*)conversion + 4;
-        InitW2A(conversion, text, jb());
+        InitW2A(conversion, text, GetConversionCodePage());
         return conversion;
     }
     
@@ -777,6 +777,11 @@ namespace MCSerialLoader
     /// </summary>
     public unsafe class MCSerial
     {
+        public MCSerial()
+        {
+            m_pSerial = Module.ConstructSerial((CSerial*)Module.Allocate(48u));
+        }
+        
         public int serOpen(int nPort, int nBaud)
         {
             int result = Module.lz(m_pSerial, nPort, nBaud);
