@@ -31,7 +31,7 @@ namespace Tests
 		[Fact]
 		public void SendsReadsAndCloses()
 		{
-			using (new PtyPair(12))
+			using (new Peer("socat", Peer.NullModem, 12, 13))
 			{
 				MCSerial a = new MCSerial(), b = new MCSerial();
 				Assert.Equal(1, a.serOpen(12, 115200));

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
-using serialDLL;
+using MCSerialLoader;
 
 namespace DorveRel
 {
@@ -160,6 +160,9 @@ namespace DorveRel
 			float rcdCtr = 0;
 			
 			StreamReader srHexFile = new StreamReader(filePath); 
+			// Analyze leaves the base of the file's last type 2 record; the records are sent
+			// from the start of the file, so from base 0.
+			baseAddr = 0;
 			
 			port.SendByte(0x83);			//PLIS
 			while (status != 0x80)

@@ -36,10 +36,11 @@ namespace DorveRel
         public bool Open(int port, int baud)
         {
             locSer.serClose();
+            this.connected = false;
 
             int status = locSer.serOpen(port, baud);
-            // A nonzero status from serOpen counts as success; on failure connected and portNum
-            // keep their previous values.
+            // A nonzero status from serOpen counts as success; on failure connected stays false
+            // and portNum keeps its previous value.
             if (status != 0)
             {
                 this.connected = true;
