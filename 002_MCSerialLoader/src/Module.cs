@@ -196,7 +196,7 @@ unsafe partial class Module
         void* file;
         fixed (byte* name = Encoding.ASCII.GetBytes("COM" + nPort + "\0"))
         {
-            // GENERIC_READ | GENERIC_WRITE, not shared, OPEN_EXISTING, FILE_FLAG_OVERLAPPED.
+            // GENERIC_READ | GENERIC_WRITE, not shared, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL | FILE_FLAG_OVERLAPPED.
             file = CreateFileA((sbyte*)name, 0xC0000000u, 0u, null, 3u, 0x40000080u, null);
         }
         if (file == (void*)-1)
