@@ -12,7 +12,7 @@ namespace Tests
 	{
 		static string Record(int addr, int type, params byte[] data)
 		{
-			int sum = data.Length + (addr >> 8) + addr + type + data.Sum(b => b);
+			int sum = data.Length + (addr >> 8) + (addr & 0xFF) + type + data.Sum(b => b);
 			return ":" + data.Length.ToString("X2") + addr.ToString("X4") + type.ToString("X2") + BitConverter.ToString(data).Replace("-", "") + ((byte)-sum).ToString("X2");
 		}
 
