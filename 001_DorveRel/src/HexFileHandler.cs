@@ -67,7 +67,7 @@ namespace DorveRel
 
 		private bool ParseLine(string recordString)
 		{
-			if (recordString[0] != ':')
+			if (recordString.Length == 0 || recordString[0] != ':')
 			{
 				return false;
 			}
@@ -102,7 +102,7 @@ namespace DorveRel
 			fileLen = 0;
 			crc = 0xFFFF;
 			
-			StreamReader srHexFile = new StreamReader(filePath); 
+			using StreamReader srHexFile = new StreamReader(filePath);
 			string rcdString = srHexFile.ReadLine();
 
 			while(rcdString != null) 
@@ -159,7 +159,7 @@ namespace DorveRel
 			ushort remuc;
 			float rcdCtr = 0;
 			
-			StreamReader srHexFile = new StreamReader(filePath); 
+			using StreamReader srHexFile = new StreamReader(filePath);
 			// Analyze leaves the base of the file's last type 2 record; the records are sent
 			// from the start of the file, so from base 0.
 			baseAddr = 0;
