@@ -79,25 +79,25 @@ namespace ATL
     [StructLayout(LayoutKind.Sequential, Size = 44)]
     struct _ATL_WIN_MODULE70 { }
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    struct n { }
+    struct CComPtrUntyped { }
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    struct r { }
+    struct CComQIPtr { }
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    struct s { }
+    struct CComPtr { }
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    struct al { }
+    struct CComPtrBaseUntyped { }
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    struct am { }
+    struct CComPtrBase { }
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    struct ao { }
+    struct CSimpleArray { }
     [StructLayout(LayoutKind.Sequential, Size = 132)]
-    struct ak { }
-    struct t { }
+    struct CW2A { }
+    struct CTempBuffer { }
 
     namespace _ATL_SAFE_ALLOCA_IMPL
     {
         [StructLayout(LayoutKind.Sequential, Size = 4)]
-        struct g
+        struct CAtlSafeAllocBufferManager
         {
             [StructLayout(LayoutKind.Sequential, Size = 8)]
             public struct CAtlSafeAllocBufferNode { }
@@ -107,10 +107,10 @@ namespace ATL
 
 unsafe partial class Module
 {
-    public static uint cx;
-    public static bool cw;
+    public static uint platformCheckFlags;
+    public static bool isWin9x;
 
-    public static void jh(int hr)
+    public static void ThrowHResult(int hr)
     {
         Marshal.ThrowExceptionForHR(hr);
         return;
@@ -119,7 +119,7 @@ unsafe partial class Module
     /// <summary>
     /// A copy of the string; a null string stays null.
     /// </summary>
-    public static ushort* jq(ATL.CComBSTR* bstr)
+    public static ushort* CopyBSTR(ATL.CComBSTR* bstr)
     {
         ushort* copy = null;
         if (*(ushort**)bstr != null)
@@ -129,7 +129,7 @@ unsafe partial class Module
         return copy;
     }
 
-    public static void kz(ATL.al* pointer, int unknown)
+    public static void ConstructComPtrBaseUntyped(ATL.CComPtrBaseUntyped* pointer, int unknown)
     {
         *(int*)pointer = unknown;
         if (unknown != 0)
@@ -139,7 +139,7 @@ unsafe partial class Module
         return;
     }
 
-    public static void lq(ATL.am* pointer, IUnknown* unknown)
+    public static void ConstructComPtrBase(ATL.CComPtrBase* pointer, IUnknown* unknown)
     {
         *(IUnknown**)pointer = unknown;
         if (unknown != null)
@@ -149,7 +149,7 @@ unsafe partial class Module
         return;
     }
 
-    public static void lc(ATL.am* pointer)
+    public static void DestroyComPtrBase(ATL.CComPtrBase* pointer)
     {
         if (*(IUnknown**)pointer != null)
         {
@@ -158,25 +158,25 @@ unsafe partial class Module
         return;
     }
 
-    public static void jw(ATL.CHandle* handle, void* value)
+    public static void AttachHandle(ATL.CHandle* handle, void* value)
     {
         *(int*)handle = (int)value;
         return;
     }
 
-    public static void kg(ATL.CRegKey* key, HKEY__* value)
+    public static void AttachKey(ATL.CRegKey* key, HKEY__* value)
     {
         *(HKEY__**)key = value;
         return;
     }
 
-    public static sbyte** ll(ATL.ao* array, int index)
+    public static sbyte** GetArrayElement(ATL.CSimpleArray* array, int index)
     {
         sbyte** element = *(sbyte***)array + index;
         return element;
     }
 
-    public static sbyte* lr(ATL.t* buffer, uint count)
+    public static sbyte* AllocateTempBufferBytes(ATL.CTempBuffer* buffer, uint count)
     {
         AllocateHeapBuffer(buffer, count);
         return *(sbyte**)buffer;
@@ -187,7 +187,7 @@ unsafe partial class Module
     /// open (or already was) and 0 when any step fails; what was made by then is closed again.
     /// The block at 4 is for reads and the one at 24 for writes; their events sit at 20 and 40.
     /// </summary>
-    public static int lz(CSerial* serial, int nPort, int nBaud)
+    public static int SerialOpen(CSerial* serial, int nPort, int nBaud)
     {
         if (*(int*)((byte*)serial + 44) != 0)
         {
@@ -237,7 +237,7 @@ unsafe partial class Module
     /// <summary>
     /// Writes one byte through the write block; nonzero when it was written.
     /// </summary>
-    public static int mb(CSerial* serial, sbyte value)
+    public static int SerialSendByte(CSerial* serial, sbyte value)
     {
         uint written = 0;
         _OVERLAPPED* overlapped = (_OVERLAPPED*)((byte*)serial + 24);
@@ -255,7 +255,7 @@ unsafe partial class Module
     /// <summary>
     /// The number of bytes waiting to be read; 0 when the port is not open.
     /// </summary>
-    public static int me(CSerial* serial)
+    public static int SerialReadDataWaiting(CSerial* serial)
     {
         int result = 0;
         if (*(int*)((byte*)serial + 44) != 0 && *(int*)serial != 0)
@@ -271,10 +271,10 @@ unsafe partial class Module
     /// <summary>
     /// Reads at most size bytes, and no more than are waiting, into buffer; returns the count read.
     /// </summary>
-    public static int mf(CSerial* serial, byte[] buffer, int size)
+    public static int SerialReadData(CSerial* serial, byte[] buffer, int size)
     {
         uint read = 0;
-        int count = me(serial);
+        int count = SerialReadDataWaiting(serial);
         if (count > size)
         {
             count = size;

@@ -288,7 +288,7 @@ unsafe partial class Module
         {
             result = lastError & 0xFFFFu | 0x70000u | 0x80000000u;
         }
-        jh((int)result);
+        ThrowHResult((int)result);
         return;
     }
     
@@ -316,21 +316,21 @@ unsafe partial class Module
         return instance;
     }
     
-    public static ATL.n* CopyConstruct(ATL.n* target, ATL.n* source)
+    public static ATL.CComPtrUntyped* CopyConstruct(ATL.CComPtrUntyped* target, ATL.CComPtrUntyped* source)
     {
-        kz((ATL.al*)target, *(int*)source);
+        ConstructComPtrBaseUntyped((ATL.CComPtrBaseUntyped*)target, *(int*)source);
         return target;
     }
     
-    public static ATL.r* CopyConstruct(ATL.r* target, ATL.r* source)
+    public static ATL.CComQIPtr* CopyConstruct(ATL.CComQIPtr* target, ATL.CComQIPtr* source)
     {
-        ConstructComPtr((ATL.s*)target, *(IUnknown**)source);
+        ConstructComPtr((ATL.CComPtr*)target, *(IUnknown**)source);
         return target;
     }
     
-    public static void DestroyComPtr(ATL.s* pointer)
+    public static void DestroyComPtr(ATL.CComPtr* pointer)
     {
-        lc((ATL.am*)pointer);
+        DestroyComPtrBase((ATL.CComPtrBase*)pointer);
         return;
     }
     
@@ -340,10 +340,10 @@ unsafe partial class Module
     /// </summary>
     public static ATL.CComBSTR* CopyConstruct(ATL.CComBSTR* target, ATL.CComBSTR* source)
     {
-        *(void**)target = jq(source);
+        *(void**)target = CopyBSTR(source);
         if (!IsNull(source) && *(void**)target == null)
         {
-            jh(-2147024882);
+            ThrowHResult(-2147024882);
         }
         return target;
     }
@@ -389,12 +389,12 @@ unsafe partial class Module
     
     /// <summary>
     /// Ownership moves: the source handle is zeroed by DetachHandle. The target starts at zero so
-    /// jw receives a clean object.
+    /// AttachHandle receives a clean object.
     /// </summary>
     public static ATL.CHandle* CopyConstruct(ATL.CHandle* target, ATL.CHandle* source)
     {
         *(int*)target = 0;
-        jw(target, DetachHandle(source));
+        AttachHandle(target, DetachHandle(source));
         return target;
     }
     
@@ -412,13 +412,13 @@ unsafe partial class Module
     public static ATL._ATL_WIN_MODULE70* ConstructWinModule(ATL._ATL_WIN_MODULE70* winModule)
     {
         ConstructCriticalSection((ATL.CComCriticalSection*)((byte*)winModule + 4));
-        ConstructSimpleArray((ATL.ao*)((byte*)winModule + 32));
+        ConstructSimpleArray((ATL.CSimpleArray*)((byte*)winModule + 32));
         return winModule;
     }
     
     public static void DestroyWinModule(ATL._ATL_WIN_MODULE70* winModule)
     {
-        DestroySimpleArray((ATL.ao*)((byte*)winModule + 32));
+        DestroySimpleArray((ATL.CSimpleArray*)((byte*)winModule + 32));
         return;
     }
     
@@ -428,7 +428,7 @@ unsafe partial class Module
     public static ATL.CRegKey* CopyConstruct(ATL.CRegKey* target, ATL.CRegKey* source)
     {
         *(int*)target = 0;
-        kg(target, DetachKey(source));
+        AttachKey(target, DetachKey(source));
         return target;
     }
     
@@ -462,11 +462,11 @@ unsafe partial class Module
         {
             // Every registered window class is unregistered before the array is emptied and the
             // critical section at offset 4 is deleted. The size field is zeroed last.
-            for (int index = 0; index < GetArraySize((ATL.ao*)((byte*)winModule + 32)); index = index + 1)
+            for (int index = 0; index < GetArraySize((ATL.CSimpleArray*)((byte*)winModule + 32)); index = index + 1)
             {
-                UnregisterClassA(*ll((ATL.ao*)((byte*)winModule + 32), index), instance);
+                UnregisterClassA(*GetArrayElement((ATL.CSimpleArray*)((byte*)winModule + 32), index), instance);
             }
-            RemoveAll((ATL.ao*)((byte*)winModule + 32));
+            RemoveAll((ATL.CSimpleArray*)((byte*)winModule + 32));
             TermCriticalSection((ATL.CComCriticalSection*)((byte*)winModule + 4));
             *(int*)winModule = 0;
             result = 0;
@@ -475,18 +475,18 @@ unsafe partial class Module
     }
     
     /// <summary>
-    /// The platform check runs once: bit 0 of cx records that cw already holds the result. The high
-    /// bit of GetVersion is set on the Windows 9x family.
+    /// The platform check runs once: bit 0 of platformCheckFlags records that isWin9x already holds
+    /// the result. The high bit of GetVersion is set on the Windows 9x family.
     /// </summary>
     public static void SetThunkForPlatform(void** thunk, void* win9xFunction, void* ntFunction)
     {
-        if ((cx & 1u) == 0u)
+        if ((platformCheckFlags & 1u) == 0u)
         {
-            cx = cx | 1u;
-            cw = (GetVersion() & 0x80000000u) != 0u;
+            platformCheckFlags = platformCheckFlags | 1u;
+            isWin9x = (GetVersion() & 0x80000000u) != 0u;
         }
         void* function;
-        if (cw)
+        if (isWin9x)
         {
             function = win9xFunction;
         }
@@ -513,19 +513,19 @@ unsafe partial class Module
         return serial;
     }
     
-    public static ATL._ATL_SAFE_ALLOCA_IMPL.g* ConstructSafeAllocator(ATL._ATL_SAFE_ALLOCA_IMPL.g* allocator)
+    public static ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager* ConstructSafeAllocator(ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager* allocator)
     {
         *(int*)allocator = 0;
         return allocator;
     }
     
-    public static ATL.s* ConstructComPtr(ATL.s* pointer, IUnknown* unknown)
+    public static ATL.CComPtr* ConstructComPtr(ATL.CComPtr* pointer, IUnknown* unknown)
     {
-        lq((ATL.am*)pointer, unknown);
+        ConstructComPtrBase((ATL.CComPtrBase*)pointer, unknown);
         return pointer;
     }
     
-    public static ATL.t* ConstructTempBuffer(ATL.t* buffer)
+    public static ATL.CTempBuffer* ConstructTempBuffer(ATL.CTempBuffer* buffer)
     {
         *(int*)buffer = 0;
         return buffer;
@@ -534,7 +534,7 @@ unsafe partial class Module
     /// <summary>
     /// The buffer is freed only when the pointer has moved off the inline storage at offset 4.
     /// </summary>
-    public static void DestroyTempBuffer(ATL.t* buffer)
+    public static void DestroyTempBuffer(ATL.CTempBuffer* buffer)
     {
         if (*(byte**)buffer != (byte*)buffer + 4)
         {
@@ -543,19 +543,19 @@ unsafe partial class Module
         return;
     }
     
-    public static sbyte* GetTempBuffer(ATL.t* buffer)
+    public static sbyte* GetTempBuffer(ATL.CTempBuffer* buffer)
     {
         sbyte* data = *(sbyte**)buffer;
         return data;
     }
     
-    public static sbyte* AllocateTempBuffer(ATL.t* buffer, uint count)
+    public static sbyte* AllocateTempBuffer(ATL.CTempBuffer* buffer, uint count)
     {
-        sbyte* data = lr(buffer, count);
+        sbyte* data = AllocateTempBufferBytes(buffer, count);
         return data;
     }
     
-    public static ATL.ao* ConstructSimpleArray(ATL.ao* array)
+    public static ATL.CSimpleArray* ConstructSimpleArray(ATL.CSimpleArray* array)
     {
         *(int*)array = 0;
         *(int*)((byte*)array + 4) = 0;
@@ -563,13 +563,13 @@ unsafe partial class Module
         return array;
     }
     
-    public static void DestroySimpleArray(ATL.ao* array)
+    public static void DestroySimpleArray(ATL.CSimpleArray* array)
     {
         RemoveAll(array);
         return;
     }
     
-    public static int GetArraySize(ATL.ao* array)
+    public static int GetArraySize(ATL.CSimpleArray* array)
     {
         int size = *(int*)((byte*)array + 4);
         return size;
@@ -579,7 +579,7 @@ unsafe partial class Module
     /// Frees the data pointer only if set, then zeroes the size and the field at offset 8. Calling
     /// it again does nothing harmful.
     /// </summary>
-    public static void RemoveAll(ATL.ao* array)
+    public static void RemoveAll(ATL.CSimpleArray* array)
     {
         if (*(int*)array != 0)
         {
@@ -591,14 +591,14 @@ unsafe partial class Module
         return;
     }
     
-    public static ATL.ak* ConstructW2A(ATL.ak* conversion, ushort* text)
+    public static ATL.CW2A* ConstructW2A(ATL.CW2A* conversion, ushort* text)
     {
         *(byte**)conversion = (byte*)conversion + 4;
         InitW2A(conversion, text, GetConversionCodePage());
         return conversion;
     }
     
-    public static void DestroyW2A(ATL.ak* conversion)
+    public static void DestroyW2A(ATL.CW2A* conversion)
     {
         if (*(byte**)conversion != (byte*)conversion + 4)
         {
@@ -607,13 +607,13 @@ unsafe partial class Module
         return;
     }
     
-    public static sbyte* GetW2AString(ATL.ak* conversion)
+    public static sbyte* GetW2AString(ATL.CW2A* conversion)
     {
         sbyte* text = *(sbyte**)conversion;
         return text;
     }
     
-    public static void FreeTempBuffer(ATL.t* buffer)
+    public static void FreeTempBuffer(ATL.CTempBuffer* buffer)
     {
         Deallocate(*(void**)buffer);
         return;
@@ -625,7 +625,7 @@ unsafe partial class Module
     /// For example, 64 characters with the terminator need 128 bytes and stay inline, while 65 need
     /// 130 and go to the heap.
     /// </summary>
-    public static void InitW2A(ATL.ak* conversion, ushort* text, uint codePage)
+    public static void InitW2A(ATL.CW2A* conversion, ushort* text, uint codePage)
     {
         if (text == null)
         {
@@ -642,7 +642,7 @@ unsafe partial class Module
                 *(void**)conversion = malloc((uint)size);
                 if (*(void**)conversion == null)
                 {
-                    jh(-2147024882);
+                    ThrowHResult(-2147024882);
                 }
             }
             // The length includes the terminator, so the output is terminated too. Any conversion
@@ -655,18 +655,18 @@ unsafe partial class Module
         return;
     }
     
-    public static void* GetNodeData(ATL._ATL_SAFE_ALLOCA_IMPL.g.CAtlSafeAllocBufferNode* node)
+    public static void* GetNodeData(ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager.CAtlSafeAllocBufferNode* node)
     {
         byte* data = (byte*)node + 8;
         return data;
     }
     
-    public static void AllocateHeapBuffer(ATL.t* buffer, uint size)
+    public static void AllocateHeapBuffer(ATL.CTempBuffer* buffer, uint size)
     {
         sbyte* data = (sbyte*)Allocate(size);
         if (data == null)
         {
-            jh(-2147024882);
+            ThrowHResult(-2147024882);
         }
         *(void**)buffer = data;
         return;
@@ -733,9 +733,9 @@ unsafe partial class Module
     }
     
     /// <summary>
-    /// Returns 0 when the port is not open. Otherwise it returns the count of bytes handed to mb,
-    /// which equals size. A size of zero or less returns 0, and a size beyond the array length
-    /// throws on indexing.
+    /// Returns 0 when the port is not open. Otherwise it returns the count of bytes handed to
+    /// SerialSendByte, which equals size. A size of zero or less returns 0, and a size beyond the
+    /// array length throws on indexing.
     /// </summary>
     public static int SerialSendData(CSerial* serial, byte[] buffer, int size)
     {
@@ -749,7 +749,7 @@ unsafe partial class Module
             uint sent = 0;
             for (int index = 0; index < size; index = index + 1)
             {
-                mb(serial, (sbyte)buffer[index]);
+                SerialSendByte(serial, (sbyte)buffer[index]);
                 sent = sent + 1;
             }
             result = (int)sent;
@@ -784,7 +784,7 @@ namespace MCSerialLoader
         
         public int serOpen(int nPort, int nBaud)
         {
-            int result = Module.lz(m_pSerial, nPort, nBaud);
+            int result = Module.SerialOpen(m_pSerial, nPort, nBaud);
             return result;
         }
         
@@ -811,13 +811,13 @@ namespace MCSerialLoader
         
         public int serReadData(byte[] buffer, int size)
         {
-            int result = Module.mf(m_pSerial, buffer, size);
+            int result = Module.SerialReadData(m_pSerial, buffer, size);
             return result;
         }
         
         public int serReadDataWaiting()
         {
-            int result = Module.me(m_pSerial);
+            int result = Module.SerialReadDataWaiting(m_pSerial);
             return result;
         }
         
