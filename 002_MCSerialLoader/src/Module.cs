@@ -172,8 +172,7 @@ unsafe partial class Module
 
     public static sbyte** GetArrayElement(ATL.CSimpleArray* array, int index)
     {
-        sbyte** element = *(sbyte***)array + index;
-        return element;
+        return *(sbyte***)array + index;
     }
 
     public static sbyte* AllocateTempBufferBytes(ATL.CTempBuffer* buffer, uint count)

@@ -210,8 +210,7 @@ unsafe partial class Module
     
     public static void* Allocate(uint size)
     {
-        void* memory = malloc(size);
-        return memory;
+        return malloc(size);
     }
     
     public static void Deallocate(void* memory)
@@ -226,8 +225,7 @@ unsafe partial class Module
     /// </summary>
     public static void* InterlockedExchangePointer(void** target, void* value)
     {
-        void* previous = (void*)InterlockedExchange((int*)target, (int)value);
-        return previous;
+        return (void*)InterlockedExchange((int*)target, (int)value);
     }
     
     public static uint GetConversionCodePage()
@@ -239,7 +237,7 @@ unsafe partial class Module
     public static void TraceV(ATL.CTrace* trace, sbyte* fileName, int line, uint category, uint level, sbyte* format, sbyte* args)
     {
         // The module id passed on is the 32-bit field at offset 4 of the trace object.
-        AtlTraceVA((uint)*(int*)((byte*)trace + 4), fileName, line, category, level, format, args);
+        AtlTraceVA(*(uint*)((byte*)trace + 4), fileName, line, category, level, format, args);
         return;
     }
     
@@ -252,8 +250,7 @@ unsafe partial class Module
     
     public static uint GetCategory(ATL.CTraceCategory* category)
     {
-        uint value = *(uint*)category;
-        return value;
+        return *(uint*)category;
     }
     
     /// <summary>
@@ -261,7 +258,7 @@ unsafe partial class Module
     /// </summary>
     public static void RaiseSimpleException(uint exceptionCode, uint exceptionFlags)
     {
-        RaiseException(exceptionCode, exceptionFlags, 0u, (uint*)null);
+        RaiseException(exceptionCode, exceptionFlags, 0u, null);
         return;
     }
     
@@ -306,14 +303,12 @@ unsafe partial class Module
     public static int TermCriticalSection(ATL.CComCriticalSection* section)
     {
         DeleteCriticalSection((_RTL_CRITICAL_SECTION*)section);
-        int result = 0;
-        return result;
+        return 0;
     }
     
     public static HINSTANCE__* GetModuleInstance(ATL.CAtlBaseModule* module)
     {
-        HINSTANCE__* instance = *(HINSTANCE__**)((byte*)module + 4);
-        return instance;
+        return *(HINSTANCE__**)((byte*)module + 4);
     }
     
     public static ATL.CComPtrUntyped* CopyConstruct(ATL.CComPtrUntyped* target, ATL.CComPtrUntyped* source)
@@ -351,8 +346,7 @@ unsafe partial class Module
     [return: MarshalAs(UnmanagedType.U1)]
     public static bool IsNull(ATL.CComBSTR* bstr)
     {
-        bool isNull = *(void**)bstr == null;
-        return isNull;
+        return *(void**)bstr == null;
     }
     
     /// <summary>
@@ -368,8 +362,7 @@ unsafe partial class Module
     
     public static int CopyVariant(ATL.CComVariant* target, tagVARIANT* source)
     {
-        int result = VariantCopy((tagVARIANT*)target, source);
-        return result;
+        return VariantCopy((tagVARIANT*)target, source);
     }
     
     /// <summary>
@@ -545,14 +538,12 @@ unsafe partial class Module
     
     public static sbyte* GetTempBuffer(ATL.CTempBuffer* buffer)
     {
-        sbyte* data = *(sbyte**)buffer;
-        return data;
+        return *(sbyte**)buffer;
     }
     
     public static sbyte* AllocateTempBuffer(ATL.CTempBuffer* buffer, uint count)
     {
-        sbyte* data = AllocateTempBufferBytes(buffer, count);
-        return data;
+        return AllocateTempBufferBytes(buffer, count);
     }
     
     public static ATL.CSimpleArray* ConstructSimpleArray(ATL.CSimpleArray* array)
@@ -571,8 +562,7 @@ unsafe partial class Module
     
     public static int GetArraySize(ATL.CSimpleArray* array)
     {
-        int size = *(int*)((byte*)array + 4);
-        return size;
+        return *(int*)((byte*)array + 4);
     }
     
     /// <summary>
@@ -609,8 +599,7 @@ unsafe partial class Module
     
     public static sbyte* GetW2AString(ATL.CW2A* conversion)
     {
-        sbyte* text = *(sbyte**)conversion;
-        return text;
+        return *(sbyte**)conversion;
     }
     
     public static void FreeTempBuffer(ATL.CTempBuffer* buffer)
@@ -647,7 +636,7 @@ unsafe partial class Module
             }
             // The length includes the terminator, so the output is terminated too. Any conversion
             // failure is raised as an HRESULT.
-            if (WideCharToMultiByte(codePage, 0, text, length, *(sbyte**)conversion, size, (sbyte*)null, (int*)null) == 0)
+            if (WideCharToMultiByte(codePage, 0, text, length, *(sbyte**)conversion, size, null, null) == 0)
             {
                 ThrowLastWin32Error();
             }
@@ -657,8 +646,7 @@ unsafe partial class Module
     
     public static void* GetNodeData(ATL._ATL_SAFE_ALLOCA_IMPL.CAtlSafeAllocBufferManager.CAtlSafeAllocBufferNode* node)
     {
-        byte* data = (byte*)node + 8;
-        return data;
+        return (byte*)node + 8;
     }
     
     public static void AllocateHeapBuffer(ATL.CTempBuffer* buffer, uint size)
@@ -677,8 +665,7 @@ unsafe partial class Module
     /// </summary>
     public static int DllMain(void* hModule, uint ul_reason_for_call, void* lpReserved)
     {
-        int result = 1;
-        return result;
+        return 1;
     }
     
     /// <summary>
@@ -779,19 +766,17 @@ namespace MCSerialLoader
     {
         public MCSerial()
         {
-            m_pSerial = Module.ConstructSerial((CSerial*)Module.Allocate(48u));
+            m_pSerial = Module.ConstructSerial((CSerial*)Module.Allocate((uint)sizeof(CSerial)));
         }
         
         public int serOpen(int nPort, int nBaud)
         {
-            int result = Module.SerialOpen(m_pSerial, nPort, nBaud);
-            return result;
+            return Module.SerialOpen(m_pSerial, nPort, nBaud);
         }
         
         public int serClose()
         {
-            int result = Module.SerialClose(m_pSerial);
-            return result;
+            return Module.SerialClose(m_pSerial);
         }
         
         /// <summary>
@@ -799,8 +784,7 @@ namespace MCSerialLoader
         /// </summary>
         public int serSendData(byte[] buffer, int size)
         {
-            int result = Module.SerialSendData(m_pSerial, buffer, size);
-            return result;
+            return Module.SerialSendData(m_pSerial, buffer, size);
         }
         
         public void serSendBreak(int duration)
@@ -811,14 +795,12 @@ namespace MCSerialLoader
         
         public int serReadData(byte[] buffer, int size)
         {
-            int result = Module.SerialReadData(m_pSerial, buffer, size);
-            return result;
+            return Module.SerialReadData(m_pSerial, buffer, size);
         }
         
         public int serReadDataWaiting()
         {
-            int result = Module.SerialReadDataWaiting(m_pSerial);
-            return result;
+            return Module.SerialReadDataWaiting(m_pSerial);
         }
         
         private CSerial* m_pSerial;
