@@ -64,7 +64,7 @@ namespace Tests
 				SerialPort port = new SerialPort();
 				List<int> states = new List<int>();
 				bool? passed = null;
-				HexFileHandler handler = new HexFileHandler((state, linesSent) => states.Add(state), status => passed = status);
+				HexFileHandler handler = new HexFileHandler((state, percent) => states.Add(state), status => passed = status);
 				Assert.True(port.Open(31, 115200));
 				Assert.True(handler.Configure(file, ref port));
 				Assert.True(handler.Analyze());

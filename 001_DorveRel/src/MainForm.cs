@@ -97,13 +97,13 @@ namespace DorveRel
 			new Thread(handler.Download) { IsBackground = true }.Start();
 		}
 
-		private void ShowStatus(int state, int linesSent)
+		private void ShowStatus(int state, int percent)
 		{
 			BeginInvoke((MethodInvoker)delegate
 			{
 				if (state == 0)
 				{
-					progressBar.Value = Math.Min(linesSent, 100);
+					progressBar.Value = Math.Min(percent, 100);
 				}
 				else
 				{

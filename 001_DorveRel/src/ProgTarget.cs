@@ -4,9 +4,9 @@ namespace DorveRel {
 	#region Delegates
 	public delegate void DelegateDownloadComplete(bool status);
 	/// <summary>
-	/// Reports progress as a state code plus the number of hex lines sent so far.
+	/// Reports progress as a state code plus, for state 0, the percentage done (-1 otherwise).
 	/// </summary>
-	public delegate void DelegateDownloadStatus(int state, int linesSent);
+	public delegate void DelegateDownloadStatus(int state, int percent);
 	#endregion
 	#region Helper_Structs
 	public struct hexRecordStruct {
