@@ -75,7 +75,7 @@ namespace DorveRel
 			record.len =  Convert.ToByte(recordString.Substring(1, 2), 16);
 			// The address includes the current segment base, so records must be parsed in file
 			// order.
-			record.addr = (uint)(baseAddr + Convert.ToUInt32(recordString.Substring(3, 4), 16));
+			record.addr = baseAddr + Convert.ToUInt32(recordString.Substring(3, 4), 16);
 			record.type = Convert.ToByte(recordString.Substring(7, 2), 16);
 
 			if (record.type == 2)
@@ -164,8 +164,8 @@ namespace DorveRel
 			// from the start of the file, so from base 0.
 			baseAddr = 0;
 			
-			port.SendByte(0x83);			//PLIS
-			while (status != 0x80)
+			port.SendByte((byte)commands.BL_ERASE);			//PLIS
+			while (status != (byte)commands.BL_SYNC)
 			{
 				// Progress while waiting is scaled to 480 polls. It keeps growing past 100 if the
 				// device takes longer.
@@ -185,7 +185,7 @@ namespace DorveRel
                     // first record at address 0 always sends one.
                     if (record.addr != (prevAddr + prevLen))
                     {
-                        port.SendByte(0x82);	//PLAR
+                        port.SendByte((byte)commands.BL_SET_ADDR);	//PLAR
                         port.SendByte((byte)(record.addr >> 16));
                         port.SendByte((byte)(record.addr >> 8));
                         port.SendByte((byte)(record.addr));
@@ -195,7 +195,7 @@ namespace DorveRel
                     waitCtr = 0;
                     for (; waitCtr + 1 < record.len; waitCtr += 2)
                     {
-                        port.SendByte(0x84);
+                        port.SendByte((byte)commands.BL_WRITE);
                         port.SendByte(record.data[waitCtr]);
                         port.SendByte(record.data[waitCtr + 1]);
                         port.GetByte();
@@ -205,7 +205,7 @@ namespace DorveRel
                     // carries two bytes.
                     if (record.len % 2 != 0)
                     {
-                        port.SendByte(0x84);
+                        port.SendByte((byte)commands.BL_WRITE);
                         port.SendByte(record.data[waitCtr]);
                         port.SendByte(0xFF);
                         port.GetByte();
@@ -224,10 +224,10 @@ namespace DorveRel
 
 
 			//Crc Calculation
-			port.SendByte(0x85);
+			port.SendByte((byte)commands.BL_VERIFY);
 			status = 0;
 			waitCtr = 0;
-			while (status != 0x80)
+			while (status != (byte)commands.BL_SYNC)
 			{
 				statusCallback(0, (int)((waitCtr++ / 480f * 100)));
 				status = port.GetByte();

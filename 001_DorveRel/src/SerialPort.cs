@@ -61,8 +61,7 @@ namespace DorveRel
         {
             bool status;
             ASCIIEncoding encoder = new ASCIIEncoding();
-            byte[] temp = new byte[p_string.Length];
-            temp = encoder.GetBytes(p_string);
+            byte[] temp = encoder.GetBytes(p_string);
             // The loop stops at the first byte SendByte rejects, and the bytes before it stay
             // sent.
             for (int i = 0; i < p_string.Length; i++)
