@@ -202,9 +202,9 @@ unsafe partial class Module
         {
             return 0;
         }
+        // A closed port keeps its old event handles and transfer state; start from a new object.
+        ConstructSerial(serial);
         *(int*)serial = (int)file;
-        memset((byte*)serial + 4, 0, 20);
-        memset((byte*)serial + 24, 0, 20);
         // Marked open now so that SerialClose releases what is made below if a step fails.
         *(int*)((byte*)serial + 44) = 1;
 
