@@ -240,15 +240,23 @@ unsafe partial class Module
     {
         uint written = 0;
         _OVERLAPPED* overlapped = (_OVERLAPPED*)((byte*)serial + 24);
-        if (WriteFile(*(void**)serial, &value, 1u, &written, overlapped) == 0 && GetLastError() == 997u)
+        if (WriteFile(*(void**)serial, &value, 1u, &written, overlapped) == 0)
         {
-            // ERROR_IO_PENDING: the byte goes out once the write event is signalled.
-            if (WaitForSingleObject(*(void**)((byte*)serial + 40), 1000u) == 0u)
-            {
-                GetOverlappedResult(*(void**)serial, overlapped, &written, 0);
-            }
+            FinishPending(serial, overlapped, *(void**)((byte*)serial + 40), &written);
         }
         return (int)written;
+    }
+
+    /// <summary>
+    /// After a failed ReadFile or WriteFile: when the error is ERROR_IO_PENDING, the transfer ends
+    /// once its event is signalled, and transferred takes its count; it waits a second at most.
+    /// </summary>
+    public static void FinishPending(CSerial* serial, _OVERLAPPED* overlapped, void* transferEvent, uint* transferred)
+    {
+        if (GetLastError() == 997u && WaitForSingleObject(transferEvent, 1000u) == 0u)
+        {
+            GetOverlappedResult(*(void**)serial, overlapped, transferred, 0);
+        }
     }
 
     /// <summary>
@@ -283,12 +291,9 @@ unsafe partial class Module
             _OVERLAPPED* overlapped = (_OVERLAPPED*)((byte*)serial + 4);
             fixed (byte* data = buffer)
             {
-                if (ReadFile(*(void**)serial, data, (uint)count, &read, overlapped) == 0 && GetLastError() == 997u)
+                if (ReadFile(*(void**)serial, data, (uint)count, &read, overlapped) == 0)
                 {
-                    if (WaitForSingleObject(*(void**)((byte*)serial + 20), 1000u) == 0u)
-                    {
-                        GetOverlappedResult(*(void**)serial, overlapped, &read, 0);
-                    }
+                    FinishPending(serial, overlapped, *(void**)((byte*)serial + 20), &read);
                 }
             }
         }
